@@ -1,0 +1,284 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using BkLogger;
+using System.Diagnostics;
+using System.Linq;
+
+namespace BLDCAgent
+{
+    class BkFileServer
+    {
+        private static readonly BkLogger.ILog logger = BkLogger.LogManager.GetLogger();
+        private Socket Listener;
+
+        public void Start(int port)
+        {
+            Listener = new Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
+
+            Listener.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, port));
+            Listener.Listen(20);
+
+            Thread clientthread = new Thread(AcceptThread);
+            clientthread.Start();
+        }
+
+        private void AcceptThread()
+        {
+            logger.Debug("accept therad started.");
+
+            while(true)
+            {
+                Socket socket = Listener.Accept();
+                Thread connectionWorker = new Thread(ConnectionThread);
+                connectionWorker.Start(socket);
+                Thread.Sleep(1);
+            }
+        }
+
+        public void Stop()
+        {
+            Listener.Close();
+        }
+
+        private void ConnectionThread(Object obj)
+        {
+            logger.Debug("connection therad started.");
+
+            Socket socket = (Socket)obj;
+            while (true)
+            {
+                Thread.Sleep(10);
+
+                byte[] headerBuffer = new byte[4];
+
+                try
+                {
+                    if (socket.Receive(headerBuffer, 0, 4, SocketFlags.None) == 0)
+                        return;
+                }
+                catch (Exception e)
+                {
+                    logger.Info(e.Message);
+                    return;
+                }
+
+                int nBytes = BitConverter.ToInt32(headerBuffer, 0);
+
+                if (nBytes <= 0)
+                    continue;
+
+               int total = 0;
+                int bytesleft = nBytes;
+                byte[] Buffer = new byte[nBytes];
+
+                while (total < nBytes)
+                {
+                    int bytesRead = 0;
+                    try
+                    {
+                        bytesRead = socket.Receive(Buffer, total, bytesleft, SocketFlags.None);
+                    }
+                    catch(Exception e)
+                    {
+                        logger.Info(e.Message);
+                        break;
+                    }
+
+                    if (bytesRead > 0)
+                    {
+                        total = total + bytesRead;
+                        bytesleft = bytesleft - bytesRead;
+                    }
+                    else
+                        break;
+
+                    Thread.Sleep(1);
+                }
+
+                ReceiveData(Buffer, nBytes, socket);
+            }
+        }
+
+        private void ReceiveData(byte[] Buffer, int nBytes, Socket socket)
+        {
+
+            byte[] headerByte = new byte[4];
+            Array.Copy(Buffer, headerByte, 4);
+
+            // receive configuration file
+            byte[] header = { 0xB0, 0xFE, 0xF1, 0x01 };
+            if (header.SequenceEqual(headerByte))
+            {
+                byte[] bytecfg = new byte[nBytes - 4];
+                Array.Copy(Buffer, 4, bytecfg, 0, nBytes - 4);
+                string t = System.Text.Encoding.UTF8.GetString(bytecfg);
+
+                string configFilePath = "Download.ini";
+                StreamWriter configFileWriter = new StreamWriter(configFilePath, false);
+                configFileWriter.Write(t);
+                configFileWriter.Close();
+
+                logger.Debug("received code : " + t);
+
+                int sizes = 4;
+                byte[] client_reply = BitConverter.GetBytes(sizes);
+                socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+
+                header = new byte[] { 0xB0, 0xFE, 0xF1, 0x02 };
+                socket.Send(header, header.Length, SocketFlags.None);
+            }
+
+            // receive new firmware file
+            header = new byte[] { 0xB0, 0xFE, 0xDC, 0x01 };
+            if (header.SequenceEqual(headerByte))
+            {
+                byte[] FileName = new byte[50];
+                Array.Clear(FileName, 0, FileName.Length);
+                Array.Copy(Buffer, 4, FileName, 0, 50);
+                string fileName = System.Text.Encoding.ASCII.GetString(FileName, 0, 50).TrimEnd('\0');
+
+                logger.Info("start to receive config file.");
+                try
+                {
+                    string downloadFilePath = System.Environment.CurrentDirectory + @"\Essys_firmware\Download\firmware\firmware\" + Path.GetFileName(fileName);
+                    FileStream fs = File.Create(downloadFilePath);
+                    fs.Write(Buffer, 54, nBytes - 54);
+                    fs.Close();
+
+                    string downLoadFile = string.Format("{0}=\"{1}\"\n", "FileName", fileName);
+
+                    StreamWriter downloadFileLogWriter = new StreamWriter("Download.ini", true);
+                    downloadFileLogWriter.Write(downLoadFile);
+                    downloadFileLogWriter.Close();
+
+                    int sizes = 4;
+                    byte[] client_reply = BitConverter.GetBytes(sizes);
+                    socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+
+                    header = new byte[] { 0xB0, 0xFE, 0xDC, 0x04 };
+                    socket.Send(header, header.Length, SocketFlags.None);
+                }
+                catch (Exception e)
+                {
+                    logger.Info(e.Message);
+
+                    int sizes = 4;
+                    byte[] client_reply = BitConverter.GetBytes(sizes);
+                    socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+
+                    header = new byte[] { 0xB0, 0xFE, 0xDC, 0x05 };
+                    socket.Send(header, header.Length, SocketFlags.None);
+                }
+            }
+
+            // get status
+            header = new byte[] { 0xB0, 0xFE, 0x11, 0x01 };
+            if (header.SequenceEqual(headerByte))
+            {
+                logger.Debug("received 'get status' command.");
+                GetStatus(socket);
+            }
+
+            // Reset program, update code
+            header = new byte[] { 0xB0, 0xFE, 0xFF, 0x01 };
+            if (header.SequenceEqual(headerByte))
+            {
+                logger.Debug("received 'reset' command.");
+
+                string path = "";
+                if (Buffer[4] == 1)
+                    path = @"C:\BK\sellerel_firmware\Download\Download.exe";
+
+                Process[] processName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+                if (processName.Length > 0)
+                {
+                    processName[0].Kill();
+
+                    for (int i = 0; i < 60000; i++)
+                    {
+                        processName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+                        if (processName.Length <= 0)
+                            break;
+                        Thread.Sleep(1);
+                    }
+
+                    logger.Info("Killed " + Path.GetFileNameWithoutExtension(path));
+                }
+
+                ProcessStartInfo processInfo = new ProcessStartInfo();
+                processInfo.FileName = path;
+
+                if(File.Exists(path))
+                {
+                    Process p = Process.Start(processInfo);
+
+                    for (int i = 0; i < 60000; i++)
+                    {
+                        processName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+
+                        if (processName.Length > 0)
+                        {
+                            logger.Info("Restarted " + Path.GetFileNameWithoutExtension(path));
+
+                            int sizes = 5;
+                            byte[] client_reply = BitConverter.GetBytes(sizes);
+                            socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+
+                            byte[] restart_reply = { 0xB0, 0xFE, 0xFF, 0x02, 0x00 };
+                            restart_reply[4]= Buffer[4];
+                            socket.Send(restart_reply, restart_reply.Length, SocketFlags.None);
+
+                            logger.Info("sent restart result.");
+
+                            break;
+                        }
+
+                        Thread.Sleep(1);
+                    }
+                }
+                else
+                {
+                    int sizes = 5;
+                    byte[] client_reply = BitConverter.GetBytes(sizes);
+                    socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+
+                    byte[] restart_reply = { 0xB0, 0xFE, 0xFF, 0x03, 0x00 };
+                    restart_reply[4] = Buffer[4];
+                    socket.Send(restart_reply, restart_reply.Length, SocketFlags.None);
+
+                    logger.Info("file is not exist.");
+
+                }
+            }
+        }
+
+        private void GetStatus(Socket socket)
+        {
+            int replysize = 10;
+            byte[] status = new byte[replysize];
+            Array.Clear(status, 0, status.Length);
+
+            int size = 6;
+            byte[] client_reply = BitConverter.GetBytes(size);
+            Array.Copy(client_reply, 0, status, 0, 4);
+
+            byte[] header = { 0xB0, 0xFE, 0x11, 0x02 };
+            Array.Copy(header, 0, status, 4, 4);
+
+            Process[] processName2 = Process.GetProcessesByName("Download");
+
+            status[8] = 0xA2;
+            status[9] = 0xA2;
+            if (processName2.Length > 0)
+            {
+                status[8] = 0xA1;
+                logger.Info("process1 is not running.");
+            }
+
+            socket.Send(status, replysize, SocketFlags.None);
+            logger.Debug("sent status.");
+        }
+    }
+}
