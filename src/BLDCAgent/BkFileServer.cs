@@ -30,7 +30,16 @@ namespace BLDCAgent
 
             while(true)
             {
-                Socket socket = Listener.Accept();
+                Socket socket;
+                try
+                {
+                    socket = Listener.Accept();
+                }
+                catch (Exception e)
+                {
+                    logger.Info(e.Message);
+                    return;
+                }
                 Thread connectionWorker = new Thread(ConnectionThread);
                 connectionWorker.Start(socket);
                 Thread.Sleep(1);

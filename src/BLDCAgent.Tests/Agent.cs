@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace BLDCAgent.Tests
+{
+    // Runs the built BLDCAgent.exe under mono in a fresh working folder and talks to it on loopback.
+    class Agent : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        public readonly int Port;
+        public readonly Process Process;
+        public readonly StringBuilder Output = new StringBuilder();
+        private TcpClient client;
+
+        public Agent()
+        {
+            Directory.CreateDirectory(Folder);
+
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BLDCAgent.exe") + "\" " + Port);
+            info.WorkingDirectory = Folder;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            Process = Process.Start(info);
+            Process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            Process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+
+            for (int i = 0; client == null; i++)
+            {
+                try
+                {
+                    client = new TcpClient("127.0.0.1", Port);
+                }
+                catch (SocketException)
+                {
+                    if (i == 200)
+                        throw;
+                    Thread.Sleep(50);
+                }
+            }
+            client.ReceiveTimeout = 30000;
+        }
+
+        public byte[] Send(params byte[] payload)
+        {
+            NetworkStream stream = client.GetStream();
+            stream.Write(BitConverter.GetBytes(payload.Length), 0, 4);
+            stream.Write(payload, 0, payload.Length);
+
+            byte[] length = Read(stream, 4);
+            byte[] body = Read(stream, BitConverter.ToInt32(length, 0));
+            byte[] reply = new byte[4 + body.Length];
+            length.CopyTo(reply, 0);
+            body.CopyTo(reply, 4);
+            return reply;
+        }
+
+        private static byte[] Read(NetworkStream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            for (int total = 0; total < count; )
+            {
+                int read = stream.Read(buffer, total, count - total);
+                if (read == 0)
+                    throw new EndOfStreamException();
+                total += read;
+            }
+            return buffer;
+        }
+
+        public void Disconnect()
+        {
+            client.Close();
+        }
+
+        public void Dispose()
+        {
+            client.Close();
+            if (!Process.HasExited)
+                Process.Kill();
+            Process.WaitForExit();
+            Directory.Delete(Folder, true);
+        }
+    }
+}
