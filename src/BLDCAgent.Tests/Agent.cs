@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -61,25 +62,9 @@ namespace BLDCAgent.Tests
             stream.Write(BitConverter.GetBytes(payload.Length), 0, 4);
             stream.Write(payload, 0, payload.Length);
 
-            byte[] length = Read(stream, 4);
-            byte[] body = Read(stream, BitConverter.ToInt32(length, 0));
-            byte[] reply = new byte[4 + body.Length];
-            length.CopyTo(reply, 0);
-            body.CopyTo(reply, 4);
-            return reply;
-        }
-
-        private static byte[] Read(NetworkStream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            for (int total = 0; total < count; )
-            {
-                int read = stream.Read(buffer, total, count - total);
-                if (read == 0)
-                    throw new EndOfStreamException();
-                total += read;
-            }
-            return buffer;
+            BinaryReader reader = new BinaryReader(stream);
+            byte[] length = reader.ReadBytes(4);
+            return length.Concat(reader.ReadBytes(BitConverter.ToInt32(length, 0))).ToArray();
         }
 
         public void Disconnect()
