@@ -39,12 +39,17 @@ namespace BLDCAgent.Tests
             Process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
+            Connect();
+        }
 
-            for (int i = 0; client == null; i++)
+        public void Connect()
+        {
+            TcpClient connected = null;
+            for (int i = 0; connected == null; i++)
             {
                 try
                 {
-                    client = new TcpClient("127.0.0.1", Port);
+                    connected = new TcpClient("127.0.0.1", Port);
                 }
                 catch (SocketException)
                 {
@@ -53,23 +58,30 @@ namespace BLDCAgent.Tests
                     Thread.Sleep(50);
                 }
             }
-            client.ReceiveTimeout = 30000;
+            connected.ReceiveTimeout = 30000;
+            client = connected;
         }
 
         public byte[] Send(params byte[] payload)
         {
-            NetworkStream stream = client.GetStream();
-            stream.Write(BitConverter.GetBytes(payload.Length), 0, 4);
-            stream.Write(payload, 0, payload.Length);
-
-            BinaryReader reader = new BinaryReader(stream);
-            byte[] length = reader.ReadBytes(4);
-            return length.Concat(reader.ReadBytes(BitConverter.ToInt32(length, 0))).ToArray();
+            return Send(payload.Length, payload);
         }
 
-        public void Disconnect()
+        // A length beyond the payload stands for a connection that ends partway through the message.
+        // The reply is empty when the agent closes the connection without an answer.
+        public byte[] Send(int length, byte[] payload)
         {
-            client.Close();
+            NetworkStream stream = client.GetStream();
+            stream.Write(BitConverter.GetBytes(length), 0, 4);
+            stream.Write(payload, 0, payload.Length);
+            if (length > payload.Length)
+                client.Client.Shutdown(SocketShutdown.Send);
+
+            BinaryReader reader = new BinaryReader(stream);
+            byte[] reply = reader.ReadBytes(4);
+            if (reply.Length == 4)
+                reply = reply.Concat(reader.ReadBytes(BitConverter.ToInt32(reply, 0))).ToArray();
+            return reply;
         }
 
         public void Dispose()

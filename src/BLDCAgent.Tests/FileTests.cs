@@ -15,6 +15,7 @@ namespace BLDCAgent.Tests
                 byte[] header = { 0xB0, 0xFE, 0xF1, 0x01 };
                 Assert.Equal(new byte[] { 4, 0, 0, 0, 0xB0, 0xFE, 0xF1, 0x02 }, agent.Send(header.Concat(Encoding.UTF8.GetBytes("[Download]\nPort=COM3\n")).ToArray()));
                 agent.Send(header.Concat(Encoding.UTF8.GetBytes("Port=COM4 \u00b5\n")).ToArray());
+                Assert.Empty(agent.Send(100, header.Concat(Encoding.UTF8.GetBytes("Port=COM5")).ToArray()));
 
                 Assert.Equal("Port=COM4 \u00b5\n", File.ReadAllText(Path.Combine(agent.Folder, "Download.ini")));
             }

@@ -45,6 +45,10 @@ namespace BLDCAgent.Tests
             {
                 Assert.Equal(new byte[] { 5, 0, 0, 0, 0xB0, 0xFE, 0xFF, 0x03, 0x01 }, agent.Send(0xB0, 0xFE, 0xFF, 0x01, 0x01));
                 Assert.True(download.HasExited);
+
+                Assert.Empty(agent.Send(0xB0, 0xFE, 0xFF, 0x01));
+                agent.Connect();
+                Assert.Equal(new byte[] { 6, 0, 0, 0, 0xB0, 0xFE, 0x11, 0x02, 0xA2, 0xA2 }, agent.Send(Status));
             }
         }
 
@@ -54,7 +58,6 @@ namespace BLDCAgent.Tests
             using (Agent agent = new Agent())
             {
                 agent.Send(Status);
-                agent.Disconnect();
 
                 agent.Process.StandardInput.WriteLine();
                 Assert.True(agent.Process.WaitForExit(30000));

@@ -12,6 +12,7 @@ namespace BLDCAgent
     {
         private static readonly BkLogger.ILog logger = BkLogger.LogManager.GetLogger();
         private Socket Listener;
+        private const int MaxMessageSize = 64 * 1024 * 1024;
 
         public void Start(int port)
         {
@@ -41,6 +42,7 @@ namespace BLDCAgent
                     return;
                 }
                 Thread connectionWorker = new Thread(ConnectionThread);
+                connectionWorker.IsBackground = true;
                 connectionWorker.Start(socket);
                 Thread.Sleep(1);
             }
@@ -56,6 +58,7 @@ namespace BLDCAgent
             logger.Debug("connection therad started.");
 
             Socket socket = (Socket)obj;
+            using (socket)
             while (true)
             {
                 Thread.Sleep(10);
@@ -64,8 +67,14 @@ namespace BLDCAgent
 
                 try
                 {
-                    if (socket.Receive(headerBuffer, 0, 4, SocketFlags.None) == 0)
-                        return;
+                    int headerRead = 0;
+                    while (headerRead < 4)
+                    {
+                        int bytesRead = socket.Receive(headerBuffer, headerRead, 4 - headerRead, SocketFlags.None);
+                        if (bytesRead == 0)
+                            return;
+                        headerRead = headerRead + bytesRead;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -77,6 +86,8 @@ namespace BLDCAgent
 
                 if (nBytes <= 0)
                     continue;
+                if (nBytes > MaxMessageSize)
+                    return;
 
                int total = 0;
                 int bytesleft = nBytes;
@@ -92,7 +103,7 @@ namespace BLDCAgent
                     catch(Exception e)
                     {
                         logger.Info(e.Message);
-                        break;
+                        return;
                     }
 
                     if (bytesRead > 0)
@@ -101,12 +112,20 @@ namespace BLDCAgent
                         bytesleft = bytesleft - bytesRead;
                     }
                     else
-                        break;
+                        return;
 
                     Thread.Sleep(1);
                 }
 
-                ReceiveData(Buffer, nBytes, socket);
+                try
+                {
+                    ReceiveData(Buffer, nBytes, socket);
+                }
+                catch (Exception e)
+                {
+                    logger.Info(e.Message);
+                    return;
+                }
             }
         }
 
@@ -125,9 +144,10 @@ namespace BLDCAgent
                 string t = System.Text.Encoding.UTF8.GetString(bytecfg);
 
                 string configFilePath = "Download.ini";
-                StreamWriter configFileWriter = new StreamWriter(configFilePath, false);
-                configFileWriter.Write(t);
-                configFileWriter.Close();
+                using (StreamWriter configFileWriter = new StreamWriter(configFilePath, false))
+                {
+                    configFileWriter.Write(t);
+                }
 
                 logger.Debug("received code : " + t);
 
@@ -152,15 +172,17 @@ namespace BLDCAgent
                 try
                 {
                     string downloadFilePath = System.Environment.CurrentDirectory + @"\Essys_firmware\Download\firmware\firmware\" + Path.GetFileName(fileName);
-                    FileStream fs = File.Create(downloadFilePath);
-                    fs.Write(Buffer, 54, nBytes - 54);
-                    fs.Close();
+                    using (FileStream fs = File.Create(downloadFilePath))
+                    {
+                        fs.Write(Buffer, 54, nBytes - 54);
+                    }
 
                     string downLoadFile = string.Format("{0}=\"{1}\"\n", "FileName", fileName);
 
-                    StreamWriter downloadFileLogWriter = new StreamWriter("Download.ini", true);
-                    downloadFileLogWriter.Write(downLoadFile);
-                    downloadFileLogWriter.Close();
+                    using (StreamWriter downloadFileLogWriter = new StreamWriter("Download.ini", true))
+                    {
+                        downloadFileLogWriter.Write(downLoadFile);
+                    }
 
                     int sizes = 4;
                     byte[] client_reply = BitConverter.GetBytes(sizes);

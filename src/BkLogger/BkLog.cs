@@ -16,6 +16,7 @@ namespace BkLogger
     {
         private int LogLevel = (int)(LOG_LEVEL.DEBUG | LOG_LEVEL.INFO | LOG_LEVEL.WARN | LOG_LEVEL.ERROR);
         private string LogFile;
+        private static readonly object LogFileLock = new object();
 
         public bool Create()
         {
@@ -61,6 +62,7 @@ namespace BkLogger
         {
             try
             {
+                lock (LogFileLock)
                 using (StreamWriter outputFile = new StreamWriter(LogFile, true))
                 {
                     string log_ = DateTime.Now.ToString() + " " + log;
