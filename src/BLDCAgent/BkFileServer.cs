@@ -21,8 +21,8 @@ namespace BLDCAgent
             Listener.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, port));
             Listener.Listen(20);
 
-            Thread clientthread = new Thread(AcceptThread);
-            clientthread.Start();
+            Thread acceptThread = new Thread(AcceptThread);
+            acceptThread.Start();
         }
 
         private void AcceptThread()
@@ -63,17 +63,17 @@ namespace BLDCAgent
             {
                 Thread.Sleep(10);
 
-                byte[] headerBuffer = new byte[4];
+                byte[] lengthBuffer = new byte[4];
 
                 try
                 {
-                    int headerRead = 0;
-                    while (headerRead < 4)
+                    int lengthRead = 0;
+                    while (lengthRead < 4)
                     {
-                        int bytesRead = socket.Receive(headerBuffer, headerRead, 4 - headerRead, SocketFlags.None);
+                        int bytesRead = socket.Receive(lengthBuffer, lengthRead, 4 - lengthRead, SocketFlags.None);
                         if (bytesRead == 0)
                             return;
-                        headerRead = headerRead + bytesRead;
+                        lengthRead = lengthRead + bytesRead;
                     }
                 }
                 catch (Exception e)
@@ -82,7 +82,7 @@ namespace BLDCAgent
                     return;
                 }
 
-                int nBytes = BitConverter.ToInt32(headerBuffer, 0);
+                int nBytes = BitConverter.ToInt32(lengthBuffer, 0);
 
                 if (nBytes <= 0)
                     continue;
@@ -139,21 +139,21 @@ namespace BLDCAgent
             byte[] header = { 0xB0, 0xFE, 0xF1, 0x01 };
             if (header.SequenceEqual(headerByte))
             {
-                byte[] bytecfg = new byte[nBytes - 4];
-                Array.Copy(Buffer, 4, bytecfg, 0, nBytes - 4);
-                string t = System.Text.Encoding.UTF8.GetString(bytecfg);
+                byte[] configBytes = new byte[nBytes - 4];
+                Array.Copy(Buffer, 4, configBytes, 0, nBytes - 4);
+                string configText = System.Text.Encoding.UTF8.GetString(configBytes);
 
                 string configFilePath = "Download.ini";
                 using (StreamWriter configFileWriter = new StreamWriter(configFilePath, false))
                 {
-                    configFileWriter.Write(t);
+                    configFileWriter.Write(configText);
                 }
 
-                logger.Debug("received code : " + t);
+                logger.Debug("received code : " + configText);
 
                 int sizes = 4;
-                byte[] client_reply = BitConverter.GetBytes(sizes);
-                socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+                byte[] replyLength = BitConverter.GetBytes(sizes);
+                socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                 header = new byte[] { 0xB0, 0xFE, 0xF1, 0x02 };
                 socket.Send(header, header.Length, SocketFlags.None);
@@ -163,10 +163,10 @@ namespace BLDCAgent
             header = new byte[] { 0xB0, 0xFE, 0xDC, 0x01 };
             if (header.SequenceEqual(headerByte))
             {
-                byte[] FileName = new byte[50];
-                Array.Clear(FileName, 0, FileName.Length);
-                Array.Copy(Buffer, 4, FileName, 0, 50);
-                string fileName = System.Text.Encoding.ASCII.GetString(FileName, 0, 50).TrimEnd('\0');
+                byte[] fileNameBytes = new byte[50];
+                Array.Clear(fileNameBytes, 0, fileNameBytes.Length);
+                Array.Copy(Buffer, 4, fileNameBytes, 0, 50);
+                string fileName = System.Text.Encoding.ASCII.GetString(fileNameBytes, 0, 50).TrimEnd('\0');
 
                 logger.Info("start to receive config file.");
                 try
@@ -177,16 +177,16 @@ namespace BLDCAgent
                         fs.Write(Buffer, 54, nBytes - 54);
                     }
 
-                    string downLoadFile = string.Format("{0}=\"{1}\"\n", "FileName", fileName);
+                    string fileNameLine = string.Format("{0}=\"{1}\"\n", "FileName", fileName);
 
-                    using (StreamWriter downloadFileLogWriter = new StreamWriter("Download.ini", true))
+                    using (StreamWriter downloadIniWriter = new StreamWriter("Download.ini", true))
                     {
-                        downloadFileLogWriter.Write(downLoadFile);
+                        downloadIniWriter.Write(fileNameLine);
                     }
 
                     int sizes = 4;
-                    byte[] client_reply = BitConverter.GetBytes(sizes);
-                    socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+                    byte[] replyLength = BitConverter.GetBytes(sizes);
+                    socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                     header = new byte[] { 0xB0, 0xFE, 0xDC, 0x04 };
                     socket.Send(header, header.Length, SocketFlags.None);
@@ -196,8 +196,8 @@ namespace BLDCAgent
                     logger.Info(e.Message);
 
                     int sizes = 4;
-                    byte[] client_reply = BitConverter.GetBytes(sizes);
-                    socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+                    byte[] replyLength = BitConverter.GetBytes(sizes);
+                    socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                     header = new byte[] { 0xB0, 0xFE, 0xDC, 0x05 };
                     socket.Send(header, header.Length, SocketFlags.None);
@@ -222,15 +222,15 @@ namespace BLDCAgent
                 if (Buffer[4] == 1)
                     path = @"C:\BK\sellerel_firmware\Download\Download.exe";
 
-                Process[] processName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
-                if (processName.Length > 0)
+                Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+                if (processes.Length > 0)
                 {
-                    processName[0].Kill();
+                    processes[0].Kill();
 
                     for (int i = 0; i < 60000; i++)
                     {
-                        processName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
-                        if (processName.Length <= 0)
+                        processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+                        if (processes.Length <= 0)
                             break;
                         Thread.Sleep(1);
                     }
@@ -247,15 +247,15 @@ namespace BLDCAgent
 
                     for (int i = 0; i < 60000; i++)
                     {
-                        processName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+                        processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
 
-                        if (processName.Length > 0)
+                        if (processes.Length > 0)
                         {
                             logger.Info("Restarted " + Path.GetFileNameWithoutExtension(path));
 
                             int sizes = 5;
-                            byte[] client_reply = BitConverter.GetBytes(sizes);
-                            socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+                            byte[] replyLength = BitConverter.GetBytes(sizes);
+                            socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                             byte[] restart_reply = { 0xB0, 0xFE, 0xFF, 0x02, 0x00 };
                             restart_reply[4]= Buffer[4];
@@ -272,8 +272,8 @@ namespace BLDCAgent
                 else
                 {
                     int sizes = 5;
-                    byte[] client_reply = BitConverter.GetBytes(sizes);
-                    socket.Send(client_reply, client_reply.Length, SocketFlags.None);
+                    byte[] replyLength = BitConverter.GetBytes(sizes);
+                    socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                     byte[] restart_reply = { 0xB0, 0xFE, 0xFF, 0x03, 0x00 };
                     restart_reply[4] = Buffer[4];
@@ -292,17 +292,17 @@ namespace BLDCAgent
             Array.Clear(status, 0, status.Length);
 
             int size = 6;
-            byte[] client_reply = BitConverter.GetBytes(size);
-            Array.Copy(client_reply, 0, status, 0, 4);
+            byte[] replyLength = BitConverter.GetBytes(size);
+            Array.Copy(replyLength, 0, status, 0, 4);
 
             byte[] header = { 0xB0, 0xFE, 0x11, 0x02 };
             Array.Copy(header, 0, status, 4, 4);
 
-            Process[] processName2 = Process.GetProcessesByName("Download");
+            Process[] downloadProcesses = Process.GetProcessesByName("Download");
 
             status[8] = 0xA2;
             status[9] = 0xA2;
-            if (processName2.Length > 0)
+            if (downloadProcesses.Length > 0)
             {
                 status[8] = 0xA1;
                 logger.Info("process1 is not running.");
