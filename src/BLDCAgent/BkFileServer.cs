@@ -143,16 +143,14 @@ namespace BLDCAgent
                 Array.Copy(Buffer, 4, configBytes, 0, nBytes - 4);
                 string configText = System.Text.Encoding.UTF8.GetString(configBytes);
 
-                string configFilePath = "Download.ini";
-                using (StreamWriter configFileWriter = new StreamWriter(configFilePath, false))
+                using (StreamWriter configFileWriter = new StreamWriter("Download.ini", false))
                 {
                     configFileWriter.Write(configText);
                 }
 
                 logger.Debug("received code : " + configText);
 
-                int sizes = 4;
-                byte[] replyLength = BitConverter.GetBytes(sizes);
+                byte[] replyLength = BitConverter.GetBytes(4);
                 socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                 header = new byte[] { 0xB0, 0xFE, 0xF1, 0x02 };
@@ -165,8 +163,8 @@ namespace BLDCAgent
             {
                 byte[] fileNameBytes = new byte[50];
                 Array.Clear(fileNameBytes, 0, fileNameBytes.Length);
-                Array.Copy(Buffer, 4, fileNameBytes, 0, 50);
-                string fileName = System.Text.Encoding.ASCII.GetString(fileNameBytes, 0, 50).TrimEnd('\0');
+                Array.Copy(Buffer, 4, fileNameBytes, 0, fileNameBytes.Length);
+                string fileName = System.Text.Encoding.ASCII.GetString(fileNameBytes, 0, fileNameBytes.Length).TrimEnd('\0');
 
                 logger.Info("start to receive config file.");
                 try
@@ -184,8 +182,7 @@ namespace BLDCAgent
                         downloadIniWriter.Write(fileNameLine);
                     }
 
-                    int sizes = 4;
-                    byte[] replyLength = BitConverter.GetBytes(sizes);
+                    byte[] replyLength = BitConverter.GetBytes(4);
                     socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                     header = new byte[] { 0xB0, 0xFE, 0xDC, 0x04 };
@@ -195,8 +192,7 @@ namespace BLDCAgent
                 {
                     logger.Info(e.Message);
 
-                    int sizes = 4;
-                    byte[] replyLength = BitConverter.GetBytes(sizes);
+                    byte[] replyLength = BitConverter.GetBytes(4);
                     socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                     header = new byte[] { 0xB0, 0xFE, 0xDC, 0x05 };
@@ -243,7 +239,7 @@ namespace BLDCAgent
 
                 if(File.Exists(path))
                 {
-                    Process p = Process.Start(processInfo);
+                    Process.Start(processInfo);
 
                     for (int i = 0; i < 60000; i++)
                     {
@@ -253,8 +249,7 @@ namespace BLDCAgent
                         {
                             logger.Info("Restarted " + Path.GetFileNameWithoutExtension(path));
 
-                            int sizes = 5;
-                            byte[] replyLength = BitConverter.GetBytes(sizes);
+                            byte[] replyLength = BitConverter.GetBytes(5);
                             socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                             byte[] restart_reply = { 0xB0, 0xFE, 0xFF, 0x02, 0x00 };
@@ -271,8 +266,7 @@ namespace BLDCAgent
                 }
                 else
                 {
-                    int sizes = 5;
-                    byte[] replyLength = BitConverter.GetBytes(sizes);
+                    byte[] replyLength = BitConverter.GetBytes(5);
                     socket.Send(replyLength, replyLength.Length, SocketFlags.None);
 
                     byte[] restart_reply = { 0xB0, 0xFE, 0xFF, 0x03, 0x00 };
@@ -291,8 +285,7 @@ namespace BLDCAgent
             byte[] status = new byte[replysize];
             Array.Clear(status, 0, status.Length);
 
-            int size = 6;
-            byte[] replyLength = BitConverter.GetBytes(size);
+            byte[] replyLength = BitConverter.GetBytes(6);
             Array.Copy(replyLength, 0, status, 0, 4);
 
             byte[] header = { 0xB0, 0xFE, 0x11, 0x02 };

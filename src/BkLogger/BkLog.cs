@@ -22,12 +22,10 @@ namespace BkLogger
         {
             string logPath = Environment.CurrentDirectory + "\\" + "Logs";
             LogFile = logPath + "\\" + DateTime.Now.ToString("yyyyMMdd-HH") + ".log";
-            FileInfo fi = new FileInfo(LogFile);
             DirectoryInfo Dir = new DirectoryInfo(logPath);
             if (Dir.Exists == false)
             {
                 Dir.Create();
-                Dir = new DirectoryInfo(logPath);
             }
 
             return true;
